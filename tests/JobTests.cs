@@ -110,6 +110,8 @@ namespace WEB2APIHostelWorldSend.Tests {
             Run("mono-service", "-l:" + vLock + " -d:" + Folder + " WEB2APIHostelWorldSend.exe");
             Wait(() => Count("SELECT COUNT(*) FROM SdAPILog WHERE Message LIKE '%Service Started (HostelWorld Send)%'") == 1);
             Wait(() => File.Exists(vLock));
+            // mono-service sets up its signal handlers after OnStart; a kill before that ends it without OnStop.
+            Thread.Sleep(2000);
             Run("kill", File.ReadAllText(vLock).Trim());
             Wait(() => Count("SELECT COUNT(*) FROM SdAPILog WHERE Message LIKE '%Service Stopped (HostelWorld Send)%'") == 1);
         }
