@@ -10,6 +10,7 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Xml.Serialization;
+using System.Globalization;
 
 namespace WEB2APIHostelWorldSend {
     /// <summary>
@@ -207,15 +208,15 @@ namespace WEB2APIHostelWorldSend {
                             switch (vMessages[i].RateType) {
                                 case SdhRate.RateType.RoomOnly:
                                     if (vMessages[i].WeekDayRates[j].Unit != 0) {
-                                        // Two decimals are written, so 45.5 becomes 45.50, using
-                                        // the current culture's decimal separator.
-                                        vContent.Append(vMessages[i].WeekDayRates[j].Unit.ToString("0.00"));
+                                        // Two decimals are written, so 45.5 becomes 45.50, always
+                                        // with a point as the decimal separator.
+                                        vContent.Append(vMessages[i].WeekDayRates[j].Unit.ToString("0.00", CultureInfo.InvariantCulture));
                                         vCounter++;
                                     }
                                     break;
                                 case SdhRate.RateType.RoomAndBreakfast:
                                     if (vMessages[i].WeekDayRates[j].Adultpp > 0) {
-                                        vContent.Append(vMessages[i].WeekDayRates[j].Adultpp.ToString("0.00"));
+                                        vContent.Append(vMessages[i].WeekDayRates[j].Adultpp.ToString("0.00", CultureInfo.InvariantCulture));
                                         vCounter++;
                                     }
                                     break;
@@ -231,7 +232,7 @@ namespace WEB2APIHostelWorldSend {
                         continue;
                     }
 
-                    vContent.Append("</roomtype></rates>>");
+                    vContent.Append("</roomtype></rates>");
                     vContent.Append("</request>");
 
                     var vRateRQ = doWebRequest(pVenue, vContent.ToString(), vRoomInfo.HotelCode, RequestType.Rates);

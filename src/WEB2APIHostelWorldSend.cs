@@ -16,6 +16,10 @@ namespace WEB2APIHostelWorldSend {
         /// threads have been started, not when they finish.
         /// </summary>
         static bool mBusy = false;
+        /// <summary>
+        /// Each venue's last worker thread; a tick starts no new one for a venue while it is alive.
+        /// </summary>
+        static Dictionary<int, Thread> mThreads = new Dictionary<int, Thread>();
         public WEB2APIHostelWorldSend() {
             InitializeComponent();
         }
@@ -37,7 +41,7 @@ namespace WEB2APIHostelWorldSend {
         }
 
         /// <summary>
-        /// Runs on a thread-pool thread on each tick. It starts one thread per venue, and each
+        /// Runs on a thread-pool thread on each tick. It starts a thread for each venue whose last one has ended, and each
         /// thread sends rates and then availability.
         /// </summary>
         void Timer_Elapsed(object sender, ElapsedEventArgs e) {
@@ -52,10 +56,13 @@ namespace WEB2APIHostelWorldSend {
                 if (vAPIVenues != null) {
                     foreach (SdlVenues.APIVenue vAPIVenue in vAPIVenues) {
                         try {
+                            Thread vLast;
+                            if (mThreads.TryGetValue(vAPIVenue.VenueID, out vLast) && vLast.IsAlive) continue;
                             // vAPIVenue is a foreach variable, so under C# 5 each closure captures
                             // its own venue and not the last one in the list.
                             ThreadStart vThreadStart = delegate() { sendHostelWorldRates(vAPIVenue); };
                             Thread xThread = new Thread(vThreadStart);
+                            mThreads[vAPIVenue.VenueID] = xThread;
                             xThread.Start();
                         } catch (Exception ex) {
                             // A failed thread start is logged against that venue and the loop goes

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -81,10 +82,11 @@ namespace WEB2APIHostelWorldSend.Tests {
         }
 
         /// <summary>
-        /// One tick of the service's timer, which starts a thread for each mapped venue.
+        /// One tick of the service's timer, which starts a thread for each mapped venue, until those threads end.
         /// </summary>
         static void Tick() {
             typeof(Service).GetMethod("Timer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new Service(), new object[] { null, null });
+            Wait(() => ((Dictionary<int, Thread>)typeof(Service).GetField("mThreads", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Values.All(vThread => !vThread.IsAlive));
         }
 
         static string Day(int pDay) {
@@ -125,8 +127,14 @@ namespace WEB2APIHostelWorldSend.Tests {
         public void TickSendsPendingRatesAndMarksThem() {
             AddRates(7, 11, 1, "RO", SdhRate.RateType.RoomOnly, 40m, 50.5m);
             AddRates(7, 12, 2, "BB", SdhRate.RateType.RoomAndBreakfast, 20m, 25m);
-            Tick();
-            Wait(() => Count("SELECT COUNT(*) FROM SdRates WHERE WebUpdated = 512") == 28);
+            // Under a culture whose decimal separator is a comma, as the venue threads inherit it.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try {
+                Tick();
+                Wait(() => Count("SELECT COUNT(*) FROM SdRates WHERE WebUpdated = 512") == 28);
+            } finally {
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
 
             string vSpan = Day(0) + ".." + Day(13);
             Assert.Equal(new[] {

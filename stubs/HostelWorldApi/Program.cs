@@ -61,7 +61,7 @@ namespace HostelWorldApi {
                 XElement vRates = Need(vBody.Element("rates"), "rates");
                 foreach (XElement vRoom in vRates.Elements("roomtype"))
                     foreach (XElement vRate in vRoom.Elements("rate").Where(vRate => vRate.Value != ""))
-                        vTaken.Add(string.Format("setrates hotel {0} room {1} rateplan {2} {3}..{4} days {5} {6} {7:0.00}", vHotel, Attr(vRoom, "id"), Attr(vRate, "rateplanid"),
+                        vTaken.Add(string.Format(CultureInfo.InvariantCulture, "setrates hotel {0} room {1} rateplan {2} {3}..{4} days {5} {6} {7:0.00}", vHotel, Attr(vRoom, "id"), Attr(vRate, "rateplanid"),
                             Attr(vRate, "start"), Attr(vRate, "end"), Attr(vRate, "days"), Attr(vRates, "currency"), decimal.Parse(vRate.Value, CultureInfo.InvariantCulture)));
             }
             if (vTaken.Count == 0) throw new Exception("nothing to take");
