@@ -131,10 +131,10 @@ namespace WEB2APIHostelWorldSend.Tests {
             CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
             try {
                 Tick();
-                Wait(() => Count("SELECT COUNT(*) FROM SdRates WHERE WebUpdated = 512") == 28);
             } finally {
                 CultureInfo.DefaultThreadCurrentCulture = null;
             }
+            Assert.Equal(28, Count("SELECT COUNT(*) FROM SdRates WHERE WebUpdated = 512"));
 
             string vSpan = Day(0) + ".." + Day(13);
             Assert.Equal(new[] {
@@ -154,8 +154,7 @@ namespace WEB2APIHostelWorldSend.Tests {
             AddReservation(1, 7, 11, 0, 1, 1);
             AddReservation(2, 8, 21, 0, 1, 1);
             Tick();
-            // Availability follows the rates on each venue's thread, so its request means the rates are done.
-            Wait(() => Count("SELECT COUNT(*) FROM SdAPILog WHERE Message LIKE '%<availability>%'") == 2);
+            Assert.Equal(2, Count("SELECT COUNT(*) FROM SdAPILog WHERE Message LIKE '%<availability>%'"));
 
             Assert.Equal(0, Count("SELECT COUNT(*) FROM SdRates WHERE WebUpdated <> 0"));
             Assert.Contains("rateplan BB", ApiOutput.ToString());
@@ -184,7 +183,7 @@ namespace WEB2APIHostelWorldSend.Tests {
             AddReservation(2, 7, 11, 1, 3, 1);
             AddReservation(3, 7, 12, 0, 2, 2);
             Tick();
-            Wait(() => Count("SELECT COUNT(*) FROM SdReservations WHERE WebUpdated = 512") == 3);
+            Assert.Equal(3, Count("SELECT COUNT(*) FROM SdReservations WHERE WebUpdated = 512"));
 
             Assert.Equal(new[] {
                 "setbeds hotel HW1 room R11 " + Day(0) + ".." + Day(0) + " beds 8",
