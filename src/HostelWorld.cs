@@ -59,7 +59,7 @@ namespace WEB2APIHostelWorldSend {
                     vPassedProducts.Add(vBundle.ProductTypeID);
 
                     SdlRoomType.RoomInfo vRoomInfo = new SdlRoomType.RoomInfo();
-                    bool vSkip = false;
+                    bool vProductTypeIDExists = false;
 
                     if (vRoomTypeInfo != null && vRoomTypeInfo.Count > 0) {
                         for (int i = 0; i < vRoomTypeInfo.Count; i++) {
@@ -67,13 +67,13 @@ namespace WEB2APIHostelWorldSend {
                                 vRoomInfo.RoomCode = vRoomTypeInfo[i].RoomCode;
                                 vRoomInfo.HotelCode = vRoomTypeInfo[i].HotelCode;
                                 vRoomInfo.MaxPax = vRoomTypeInfo[i].MaxPax;
-                                vSkip = true;
+                                vProductTypeIDExists = true;
 
                                 break;
                             }
                         }
                     }
-                    if (!vSkip) {
+                    if (!vProductTypeIDExists) {
                         vErrorStatus.Add(true);
                         continue;
                     } else if (string.IsNullOrEmpty(vRoomInfo.RoomCode) || vRoomInfo.RoomCode.Trim() == "?" || string.IsNullOrEmpty(vRoomInfo.HotelCode) || vRoomInfo.HotelCode.Trim() == "?" || vRoomInfo.MaxPax <= 0) {
@@ -157,7 +157,7 @@ namespace WEB2APIHostelWorldSend {
                     }
 
                     StringBuilder vContent = new StringBuilder();
-                    string vCurrecyCode = SdlVenues.GetCurrencyCode(pVenue.VenueID, 512);
+                    string vCurrencyCode = SdlVenues.GetCurrencyCode(pVenue.VenueID, 512);
 
                     List<SdhRate.BundleMessage> vMessages = SdhRate.bundleRates(vBundle, 512, true);
 
@@ -165,7 +165,7 @@ namespace WEB2APIHostelWorldSend {
                     if (vMessages.Count == 0) continue;
 
                     vContent.Append("<request>");
-                    vContent.Append("<rates currency=\"" + vCurrecyCode + "\">");
+                    vContent.Append("<rates currency=\"" + vCurrencyCode + "\">");
                     vContent.Append("<roomtype id=\"" + vRoomInfo.RoomCode + "\">");
                     int vCounter = 0;
 
@@ -235,9 +235,9 @@ namespace WEB2APIHostelWorldSend {
                     vContent.Append("</roomtype></rates>");
                     vContent.Append("</request>");
 
-                    var vRateRQ = doWebRequest(pVenue, vContent.ToString(), vRoomInfo.HotelCode, RequestType.Rates);
+                    var vRateRS = doWebRequest(pVenue, vContent.ToString(), vRoomInfo.HotelCode, RequestType.Rates);
 
-                    if (string.IsNullOrEmpty(vRateRQ) || vRateRQ.Contains("error")) vErrorStatus.Add(true);
+                    if (string.IsNullOrEmpty(vRateRS) || vRateRS.Contains("error")) vErrorStatus.Add(true);
                 }
             }
 

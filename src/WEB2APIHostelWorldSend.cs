@@ -51,8 +51,8 @@ namespace WEB2APIHostelWorldSend {
 
                 // Selects venues that have at least one room type mapped to a channel hotel code.
                 // The value '?' is excluded just like NULL.
-                string xCondition1 = "WHERE VenueID IN (SELECT VenueID FROM SdRoomTypes (NOLOCK) WHERE HostelWorldHotelcode IS NOT NULL AND HostelWorldHotelcode <> '?')";
-                List<SdlVenues.APIVenue> vAPIVenues = SdlVenues.loadAPIVenues(xCondition1);
+                string vCondition = "WHERE VenueID IN (SELECT VenueID FROM SdRoomTypes (NOLOCK) WHERE HostelWorldHotelcode IS NOT NULL AND HostelWorldHotelcode <> '?')";
+                List<SdlVenues.APIVenue> vAPIVenues = SdlVenues.loadAPIVenues(vCondition);
                 if (vAPIVenues != null) {
                     foreach (SdlVenues.APIVenue vAPIVenue in vAPIVenues) {
                         try {
@@ -61,9 +61,9 @@ namespace WEB2APIHostelWorldSend {
                             // vAPIVenue is a foreach variable, so under C# 5 each closure captures
                             // its own venue and not the last one in the list.
                             ThreadStart vThreadStart = delegate() { sendHostelWorldRates(vAPIVenue); };
-                            Thread xThread = new Thread(vThreadStart);
-                            mThreads[vAPIVenue.VenueID] = xThread;
-                            xThread.Start();
+                            Thread vThread = new Thread(vThreadStart);
+                            mThreads[vAPIVenue.VenueID] = vThread;
+                            vThread.Start();
                         } catch (Exception ex) {
                             // A failed thread start is logged against that venue and the loop goes
                             // on to the next one.
