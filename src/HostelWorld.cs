@@ -50,7 +50,7 @@ namespace WEB2APIHostelWorldSend {
             if (vRoomTypeInfo == null || vRoomTypeInfo.Count <= 0) return false;
 
             List<bool> vErrorStatus = new List<bool>();
-            List<System.Int32> vPassedProducts = new List<Int32>();
+            List<int> vPassedProducts = new List<int>();
 
             foreach (var vBundle in pBundles) {
                 // Only the first bundle for each product is sent. Later bundles with the same
@@ -81,9 +81,7 @@ namespace WEB2APIHostelWorldSend {
                         continue;
                     }
 
-                    List<SdlReservation.BundleMessage> vMessages = new List<SdlReservation.BundleMessage>();
-
-                    vMessages = SdlReservation.bundleAvailability(vBundle, 512, 0);
+                    List<SdlReservation.BundleMessage> vMessages = SdlReservation.bundleAvailability(vBundle, 512, 0);
                     // An empty result sends nothing for this product and adds no error.
                     if (vMessages.Count != 0) {
 
