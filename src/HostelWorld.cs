@@ -81,7 +81,7 @@ namespace WEB2APIHostelWorldSend {
                         continue;
                     }
 
-                    List<SdlReservation.BundleMessage> vMessages = SdlReservation.bundleAvailability(vBundle, 512, 0);
+                    List<SdlReservation.BundleMessage> vMessages = SdlReservation.bundleAvailability(vBundle, SdlReservation.SyncType.HostelWorldApi, 0);
                     // An empty result sends nothing for this product and adds no error.
                     if (vMessages.Count != 0) {
 
@@ -155,9 +155,9 @@ namespace WEB2APIHostelWorldSend {
                     }
 
                     StringBuilder vContent = new StringBuilder();
-                    string vCurrencyCode = SdlVenues.GetCurrencyCode(pVenue.VenueID, 512);
+                    string vCurrencyCode = SdlVenues.GetCurrencyCode(pVenue.VenueID, SdlReservation.SyncType.HostelWorldApi);
 
-                    List<SdhRate.BundleMessage> vMessages = SdhRate.bundleRates(vBundle, 512, true);
+                    List<SdhRate.BundleMessage> vMessages = SdhRate.bundleRates(vBundle, SdlReservation.SyncType.HostelWorldApi, true);
 
                     // A bundle that yields no messages is skipped and does not count as an error.
                     if (vMessages.Count == 0) continue;

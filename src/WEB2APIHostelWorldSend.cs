@@ -112,7 +112,7 @@ namespace WEB2APIHostelWorldSend {
                     SdhRate.RateValues[] vRateValues = SdhRate.getRate(pVenue.VenueID, true, SdlReservation.SyncType.HostelWorldApi, vRateCodeInfo);
 
                     if (vRateValues != null && vRateValues.Length > 0) {
-                        List<SdhRate.BundleMessage> vBundleMessages = SdhRate.bundleRatesPerRateCode(vRateValues, 512);
+                        List<SdhRate.BundleMessage> vBundleMessages = SdhRate.bundleRatesPerRateCode(vRateValues, SdlReservation.SyncType.HostelWorldApi);
 
                         // Rates are marked updated only when UploadRate reports that no item
                         // failed.

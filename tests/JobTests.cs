@@ -168,13 +168,13 @@ namespace WEB2APIHostelWorldSend.Tests {
             foreach (int vDay in new[] { 0, 1, 2, 3, 4, 5, 6, 7, 8, 10, 11 })
                 vBundle.Values.Add(new SdhRate.RateValues { RateDate = Monday.AddDays(vDay), Unit = vDay == 8 ? 45 : vDay % 7 < 5 ? 40 : 50 });
 
-            List<SdhRate.BundleMessage> vGrouped = SdhRate.bundleRates(vBundle, 512, true);
+            List<SdhRate.BundleMessage> vGrouped = SdhRate.bundleRates(vBundle, SdlReservation.SyncType.HostelWorldApi, true);
             // Days 0 to 7 hold one price for each weekday; day 8, a Tuesday, has another; day 9 is missing.
             Assert.Equal(new[] { "0-7", "8-8", "10-11" }, vGrouped.Select(vMessage => (vMessage.StartDate - Monday).Days + "-" + (vMessage.EndDate - Monday).Days));
             Assert.Equal(new[] { "Monday Tuesday Wednesday Thursday Friday:40", "Saturday Sunday:50" },
                 vGrouped[0].WeekDayRates.Select(vRate => string.Join(" ", vRate.DayOfWeeks) + ":" + vRate.Unit));
 
-            Assert.Equal(7, SdhRate.bundleRates(vBundle, 512, false)[0].WeekDayRates.Count);
+            Assert.Equal(7, SdhRate.bundleRates(vBundle, SdlReservation.SyncType.HostelWorldApi, false)[0].WeekDayRates.Count);
         }
 
         [Fact]
@@ -199,7 +199,7 @@ namespace WEB2APIHostelWorldSend.Tests {
             AddReservation(2, 7, 11, 0, 5, 3, pCancelled: true);
             AddReservation(3, 7, 11, 1, 3, 2);
 
-            List<SdlReservation.BundleMessage> vMessages = SdlReservation.bundleAvailability(new SdlReservation.availStruct { ProductTypeID = 11, StartDate = Monday, EndDate = Monday.AddDays(5) }, 512, 0);
+            List<SdlReservation.BundleMessage> vMessages = SdlReservation.bundleAvailability(new SdlReservation.availStruct { ProductTypeID = 11, StartDate = Monday, EndDate = Monday.AddDays(5) }, SdlReservation.SyncType.HostelWorldApi, 0);
             Assert.Equal(new[] { "0-0:1", "1-1:0", "2-2:1", "3-4:3" }, vMessages.Select(vMessage => (vMessage.StartDate - Monday).Days + "-" + (vMessage.EndDate - Monday).Days + ":" + vMessage.TypeCount));
         }
 

@@ -79,7 +79,7 @@ namespace SPMS2CRS {
         /// <summary>
         /// One BundleMessage for each ProductTypeID and RateNameID, holding its rates in date order.
         /// </summary>
-        public static List<BundleMessage> bundleRatesPerRateCode(RateValues[] pRateValues, int pSyncType) {
+        public static List<BundleMessage> bundleRatesPerRateCode(RateValues[] pRateValues, SdlReservation.SyncType pSyncType) {
             return pRateValues.OrderBy(vRate => vRate.RateDate).GroupBy(vRate => new { vRate.ProductTypeID, vRate.RateNameID }).Select(vGroup => new BundleMessage {
                 ProductTypeID = vGroup.Key.ProductTypeID,
                 RateNameID = vGroup.Key.RateNameID,
@@ -95,7 +95,7 @@ namespace SPMS2CRS {
         /// message starts at a gap in the dates or where a weekday comes again with another price. With
         /// pGroupWeekDays the weekdays of one message with equal prices share one WeekDayRates.
         /// </summary>
-        public static List<BundleMessage> bundleRates(BundleMessage pBundle, int pSyncType, bool pGroupWeekDays) {
+        public static List<BundleMessage> bundleRates(BundleMessage pBundle, SdlReservation.SyncType pSyncType, bool pGroupWeekDays) {
             List<BundleMessage> vMessages = new List<BundleMessage>();
             BundleMessage vMessage = null;
 

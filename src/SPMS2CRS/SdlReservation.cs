@@ -60,7 +60,7 @@ namespace SPMS2CRS {
         /// Rooms less those of the reservations that are not cancelled and cover the night, less
         /// pHoldBack, never below 0. Consecutive nights with one count make one BundleMessage.
         /// </summary>
-        public static List<BundleMessage> bundleAvailability(availStruct pBundle, int pSyncType, int pHoldBack) {
+        public static List<BundleMessage> bundleAvailability(availStruct pBundle, SyncType pSyncType, int pHoldBack) {
             List<int> vRooms = SdlDB.Select("SELECT Rooms FROM SdRoomTypes (NOLOCK) WHERE ProductTypeID = @ProductTypeID",
                 vReader => Convert.ToInt32(vReader["Rooms"]), "@ProductTypeID", pBundle.ProductTypeID);
             var vBooked = SdlDB.Select("SELECT Arrival, Departure, Rooms FROM SdReservations (NOLOCK) WHERE ProductTypeID = @ProductTypeID AND Cancelled = 0 AND Arrival < @EndDate AND Departure > @StartDate", vReader => new {

@@ -22,10 +22,10 @@ namespace SPMS2CRS {
         }
 
         public static string GetServiceURL(int pVenueID, SdlReservation.SyncType pSyncType) {
-            return getChannelValue("ServiceURL", pVenueID, (int)pSyncType);
+            return getChannelValue("ServiceURL", pVenueID, pSyncType);
         }
 
-        public static string GetCurrencyCode(int pVenueID, int pSyncType) {
+        public static string GetCurrencyCode(int pVenueID, SdlReservation.SyncType pSyncType) {
             return getChannelValue("CurrencyCode", pVenueID, pSyncType);
         }
 
@@ -33,9 +33,9 @@ namespace SPMS2CRS {
         /// Reads one column of the venue's SdChannels row for the channel, or of the row of VenueID -1,
         /// which holds what is the same for all venues, when the venue has none.
         /// </summary>
-        private static string getChannelValue(string pColumn, int pVenueID, int pSyncType) {
+        private static string getChannelValue(string pColumn, int pVenueID, SdlReservation.SyncType pSyncType) {
             List<string> vValues = SdlDB.Select("SELECT " + pColumn + " FROM SdChannels (NOLOCK) WHERE VenueID IN (@VenueID, -1) AND SyncType = @SyncType ORDER BY VenueID DESC",
-                vReader => Convert.ToString(vReader[pColumn]), "@VenueID", pVenueID, "@SyncType", pSyncType);
+                vReader => Convert.ToString(vReader[pColumn]), "@VenueID", pVenueID, "@SyncType", (int)pSyncType);
             return vValues.Count > 0 ? vValues[0] : string.Empty;
         }
     }
